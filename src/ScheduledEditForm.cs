@@ -148,10 +148,10 @@ namespace CivilizationServer
                 if (row.IsNewRow) continue;
                 if (row.Cells[0].Value == null) continue;
                 string chinese = row.Cells[0].Value.ToString();
-                // A name with no match yields the enum's default value as the key, which the next
-                // check then drops.
-                var resType = ResourceChineseNames.Map.FirstOrDefault(x => x.Value == chinese).Key;
-                if (resType == ResourceType.Wood) continue;
+                // A name with no match yields an empty pair, which the next check then drops.
+                var match = ResourceChineseNames.Map.FirstOrDefault(x => x.Value == chinese);
+                if (match.Value == null) continue;
+                var resType = match.Key;
                 // An empty amount cell converts to 0.
                 int amount = Convert.ToInt32(row.Cells[1].Value);
                 m.ResourceChanges[resType] = amount;

@@ -222,10 +222,10 @@ namespace CivilizationServer
             // method groups, so each Apply method must take a GameState and return nothing.
             BuildEffects = new Dictionary<BuildingType, Action<GameState>> {
                 {BuildingType.WoodenHouse, ApplyWoodenHouseEffect}, {BuildingType.StoneWoodHouse, ApplyStoneWoodHouseEffect},
-                {BuildingType.Lumbermill1, ApplyLumbermill1Effect}, {BuildingType.Quarry1, ApplyQuarry1Effect},
-                {BuildingType.Lumbermill2, ApplyLumbermill2Effect}, {BuildingType.Quarry2, ApplyQuarry2Effect},
+                {BuildingType.Lumbermill1, ImmediateEffect_EXPAND_LOG1}, {BuildingType.Quarry1, ImmediateEffect_EXPAND_QUARRY1},
+                {BuildingType.Lumbermill2, ImmediateEffect_EXPAND_LOG2}, {BuildingType.Quarry2, ImmediateEffect_EXPAND_QUARRY2},
                 {BuildingType.ChemicalPlant1, ApplyChemicalPlant1Effect}, {BuildingType.WeatherStationWind, ApplyWeatherStationWindEffect},
-                {BuildingType.WeatherStationTempHum, ApplyWeatherStationTempHumEffect}, {BuildingType.CoinMold, ApplyCoinMoldEffect},
+                {BuildingType.WeatherStationTempHum, ApplyWeatherStationTempHumEffect}, {BuildingType.CoinMold, ImmediateEffect_EXPAND_CoinMold},
                 {BuildingType.Ranch, ApplyRanchEffect}
             };
             // Each tuple holds the input entries, the output entries, a duration and the name of

@@ -19,54 +19,6 @@ namespace CivilizationServer
 {
     public partial class ServerForm : Form
     {
-        /// <summary>
-        /// Ninety minutes per season.
-        /// </summary>
-        private const int SeasonLength = 90;      // 每季度90分钟
-        private Dictionary<string, Nation> nations;
-        private Dictionary<string, string> playerToNation;
-        private List<ScheduledModification> scheduledModifications;
-
-        // 界面控件声明
-        private PictureBox mapPictureBox;
-        private Button btnNewNation;
-        private Button btnSave;
-        private Button btnLoad;
-        private Button btnDeleteNation;
-        private Button btnCompanyManage;
-        private Button btnManualStart;
-        private Button btnPublishMsg;
-        private Button btnPlayerManage;
-        private Button btnScheduled;
-        private CheckBox chkEditMode;
-        private ComboBox cmbNations;
-        private Label lblInitStatus;
-        private ListBox lbNations;
-        private TextBox txtLog;
-
-        // 初始化阶段数据
-        private List<Nation> initNations;
-        private Nation currentInitNation;      // 当前正在指定领土的国家
-        private bool hasClosedBoundaries = false;
-        private int[,] regionMap = null;
-        private List<System.Drawing.Point>[] regionPixels = null;
-        private int regionCount = 0;
-        private int mapWidth;
-        private int mapHeight;
-        private System.Drawing.Bitmap originalMap;
-        private System.Drawing.Bitmap displayMap;
-
-        // 拖动领土相关变量
-        private bool isMouseDown = false;
-        private List<System.Drawing.Point> currentDrawPoints = new List<System.Drawing.Point>();
-        private System.Drawing.Bitmap drawOverlay;
-
-        // 地图监听
-        private FileSystemWatcher mapWatcher;
-        private object mapLock = new object();                        // 地图更新锁
-        private List<HttpListenerContext> sseClients = new List<HttpListenerContext>(); // SSE客户端列表
-        private object sseLock = new object();
-
         private void InitializeComponent()
         {
             this.Text = "国家争霸赛 服务器端";
@@ -407,7 +359,7 @@ namespace CivilizationServer
 					// must be kept in step with it. The sea colour (5, 65, 180) drawn by
 					// GenerateDefaultMap falls inside these ranges, so generated maps are read
 					// back with their sea intact.
-					if (c.R >= 0 && c.R <= 10 && c.G >= 50 && c.G <= 75 && c.B >= 95 && c.B <= 170)
+					if (c.R >= 0 && c.R <= 10 && c.G >= 50 && c.G <= 75 && c.B >= 95 && c.B <= 180)
 						isOcean[x, y] = true;
 				}
 			// 陆地全部标记为 0（单一大区域）
@@ -444,7 +396,7 @@ namespace CivilizationServer
                     Color c = bmp.GetPixel(x, y);
                     // The ocean test runs first, so a dark-blue pixel that also matches the border
                     // test is classed as sea and never as border.
-                    if (c.R >= 0 && c.R <= 10 && c.G >= 50 && c.G <= 75 && c.B >= 95 && c.B <= 170)
+                    if (c.R >= 0 && c.R <= 10 && c.G >= 50 && c.G <= 75 && c.B >= 95 && c.B <= 180)
                         isOcean[x, y] = true;
                     else if (c.R <= 50 && c.G <= 50 && c.B <= 50)
                         isBorder[x, y] = true;
@@ -640,9 +592,8 @@ namespace CivilizationServer
 
 			originalMap = bmp;
 			mapPictureBox.Image = bmp;
-			// The map is written to disk so the next start can load it. That write can also fire
-			// the watcher's Changed or Created handler, which reloads and re-analyses the same
-			// image.
+			// The map is written to disk so the next start can load it. The constructor arms the
+			// watcher only after this, so the write does not reload the image.
 			bmp.Save("map.png", ImageFormat.Png);
 			hasClosedBoundaries = false;
 			AnalyzeMapForDrawing(bmp);

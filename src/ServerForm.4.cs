@@ -491,7 +491,7 @@ namespace CivilizationServer
         }
 
         // 将累计时间点转换为游戏日期：每4时间点 = 1天，每时间点 = 6小时，按公历（含闰年）计算年月日
-        private DateTime GetGameDateTimeFromPoints(double points)
+        internal static DateTime GetGameDateTimeFromPoints(double points)
         {
             int totalPoints = (int)points;
             int totalDays = totalPoints / 4;
@@ -542,7 +542,7 @@ namespace CivilizationServer
             return new DateTime(year, month, day, hour, 0, 0);
         }
 
-        private bool IsLeapYear(int year)
+        private static bool IsLeapYear(int year)
         {
             // This is the Gregorian rule. Years divisible by 100 are common unless they are also
             // divisible by 400, so 1900 is not a leap year and 2000 is.

@@ -223,7 +223,21 @@ namespace CivilizationServer
 
         private static void ImmediateEffect_EXPAND_Spring(GameState s) { }
 
-        private static List<string> _messages = new List<string>();
+        // 木屋：人口上限 +25
+        private static void ApplyWoodenHouseEffect(GameState s)
+            => s.MaxPopulation += 25;
+
+        // 石木屋：人口上限 +50
+        private static void ApplyStoneWoodHouseEffect(GameState s)
+            => s.MaxPopulation += 50;
+
+        /// <summary>
+        /// These buildings have no instant effect: the rest reads them from state.Buildings.
+        /// </summary>
+        private static void ApplyChemicalPlant1Effect(GameState s) { }
+        private static void ApplyWeatherStationWindEffect(GameState s) { }
+        private static void ApplyWeatherStationTempHumEffect(GameState s) { }
+        private static void ApplyRanchEffect(GameState s) { }
 
     }
 }

@@ -98,7 +98,8 @@ namespace CivilizationServer
             nations = new Dictionary<string, Nation>();
             playerToNation = new Dictionary<string, string>();
             lockObj = new object();
-            serializer = new JavaScriptSerializer();
+            // Room for replies that carry a whole territory's points.
+            serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             serverStarted = false;
             _autoStartExecuted = false;
             globalTimePoints = 0;
@@ -111,8 +112,10 @@ namespace CivilizationServer
             sseLock = new object();
             InitializeData();
             InitializeComponent();
-            InitializeMapWatcher();
             LoadMapAndNations();
+            // Armed only once the map is loaded or generated, so the generator's own write of
+            // map.png cannot reload the bitmap that is still being analysed.
+            InitializeMapWatcher();
             InitializeNations();
             // Autostart waits for Shown because the window handle must exist before the timer
             // callbacks can use this.Invoke. A failed start is only logged, and the precise
