@@ -166,10 +166,10 @@ namespace CivilizationServer
 
             DateTime oldDate = GetGameDateTimeFromPoints(oldTime);
             DateTime newDate = GetGameDateTimeFromPoints(newTime);
-            if (oldDate.Month != newDate.Month || oldDate.Year != newDate.Year)
+            if (oldDate.Date != newDate.Date)
             {
-                // Wages are paid only on a tick that lands on day 15 of a new month. A tick that
-                // jumps past the 15th pays nothing for that month.
+                // Wages are paid on the tick that enters day 15 of a month. A tick that jumps past
+                // the 15th pays nothing for that month.
                 if (newDate.Day == 15 && (oldDate.Day < 15 || oldDate.Month != newDate.Month))
                 {
                     int daysInMonth = DateTime.DaysInMonth(oldDate.Year, oldDate.Month);

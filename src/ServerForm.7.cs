@@ -53,7 +53,7 @@ namespace CivilizationServer
                             state.CorporateTaxSettings.LinearRate = Convert.ToDouble(c["linearRate"]);
                             if (c.ContainsKey("brackets"))
                             {
-                                var arr = c["brackets"] as object[];
+                                var arr = c["brackets"] as System.Collections.IEnumerable;
                                 state.CorporateTaxSettings.Brackets.Clear();
                                 foreach (var item in arr)
                                 {
@@ -74,7 +74,7 @@ namespace CivilizationServer
                             state.PersonalTaxSettings.TaxOnIncome = Convert.ToBoolean(p["onIncome"]);
                             if (p.ContainsKey("brackets"))
                             {
-                                var arr = p["brackets"] as object[];
+                                var arr = p["brackets"] as System.Collections.IEnumerable;
                                 state.PersonalTaxSettings.Brackets.Clear();
                                 foreach (var item in arr)
                                 {
