@@ -73,13 +73,13 @@ namespace CivilizationServer.Tests
                 h.Start("甲国");
                 string player = h.Register("甲国");
                 var nation = h.Nations["甲国"];
-                for (int i = 0; i < 60000; i++) nation.Territory.Add(new Point(i % 2699, i / 2699));
+                for (int i = 0; i < 70000; i++) nation.Territory.Add(new Point(1000 + i % 1000, 1000 + i / 1000));
                 Give(nation.State, (ResourceType.Wood, 30));
                 Assert.Equal(Ok, Harness.Action(player, "collect", "Wood"));
 
                 var reply = Harness.Json(Harness.Http("GET", "state?playerId=" + player));
                 Assert.Equal("甲国", reply["nation"]);
-                Assert.Equal(60000, List(reply["territory"]).Count);
+                Assert.Equal(70000, List(reply["territory"]).Count);
                 Assert.Equal("0001-01-01 00:00", reply["gameDate"]);
                 var state = (Dictionary<string, object>)reply["state"];
                 var stock = (Dictionary<string, object>)List(state["resources"]).Single();
