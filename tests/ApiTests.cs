@@ -25,13 +25,6 @@ namespace CivilizationServer.Tests
             return Harness.Action(player, type, param);
         }
 
-        static void Give(GameState state, params (ResourceType type, int amount)[] stock)
-        {
-            var res = state.Resources;
-            foreach (var s in stock) res[s.type] = s.amount;
-            state.Resources = res;
-        }
-
         static void CompleteOperations(Harness h, GameState state)
         {
             lock (h.Get<object>("lockObj")) h.Call("CheckCompletedOperations", state, -1.0, state.CurrentTimePoints + 100);
@@ -74,7 +67,7 @@ namespace CivilizationServer.Tests
                 string player = h.Register("甲国");
                 var nation = h.Nations["甲国"];
                 for (int i = 0; i < 70000; i++) nation.Territory.Add(new Point(1000 + i % 1000, 1000 + i / 1000));
-                Give(nation.State, (ResourceType.Wood, 30));
+                Harness.Give(nation.State, (ResourceType.Wood, 30));
                 Assert.Equal(Ok, Harness.Action(player, "collect", "Wood"));
 
                 var reply = Harness.Json(Harness.Http("GET", "state?playerId=" + player));
@@ -97,7 +90,7 @@ namespace CivilizationServer.Tests
                 h.Start("甲国");
                 string player = h.Register("甲国");
                 var state = h.Nations["甲国"].State;
-                Give(state, (ResourceType.Iron, 1), (ResourceType.Copper, 1), (ResourceType.IronOre, 1), (ResourceType.Coal, 1), (ResourceType.Lime, 1),
+                Harness.Give(state, (ResourceType.Iron, 1), (ResourceType.Copper, 1), (ResourceType.IronOre, 1), (ResourceType.Coal, 1), (ResourceType.Lime, 1),
                     (ResourceType.Copperas, 1), (ResourceType.SeedWheatSpring, 1), (ResourceType.Meat, 5), (ResourceType.Steel, 1));
                 state.Buildings.Add(BuildingType.Kiln);
                 state.Tools[ToolType.StoneAxe] = 1;
@@ -122,7 +115,7 @@ namespace CivilizationServer.Tests
                 h.Start("甲国", "乙国");
                 string player = h.Register("甲国");
                 var state = h.Nations["甲国"].State;
-                Give(state, (ResourceType.Cannon, 1), (ResourceType.Cannonball, 1), (ResourceType.Gunpowder, 1), (ResourceType.ExplosivePack, 2));
+                Harness.Give(state, (ResourceType.Cannon, 1), (ResourceType.Cannonball, 1), (ResourceType.Gunpowder, 1), (ResourceType.ExplosivePack, 2));
 
                 Assert.Equal(Fail("目标国家未宣战或不存在"), Act(state, player, "attack_normal", "乙国"));
                 Assert.Equal(Ok, Act(state, player, "prepareWar", "乙国"));
@@ -186,7 +179,7 @@ namespace CivilizationServer.Tests
                 h.Start("甲国");
                 string player = h.Register("甲国");
                 var state = h.Nations["甲国"].State;
-                Give(state, (ResourceType.Wood, 4));
+                Harness.Give(state, (ResourceType.Wood, 4));
                 Assert.Equal(Ok, Harness.Action(player, "build", "WoodenHouse"));
                 Assert.Equal(0, state.Resources[ResourceType.Wood]);
                 string Delete(string id, int index) => Harness.Http("POST", "delete", "{\"playerId\":\"" + id + "\",\"params\":{\"index\":" + index + "}}");

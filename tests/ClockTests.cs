@@ -9,13 +9,6 @@ namespace CivilizationServer.Tests
 {
     public class ClockTests
     {
-        static void Give(GameState state, ResourceType type, int amount)
-        {
-            var res = state.Resources;
-            res[type] = amount;
-            state.Resources = res;
-        }
-
         /// <summary>A started server whose one-second clock is stopped, so each test sets the time itself.</summary>
         static Harness Stopped(out Nation nation)
         {
@@ -37,7 +30,7 @@ namespace CivilizationServer.Tests
                 var s = nation.State;
                 s.Morale = 90;
                 s.EliteTroops = 2;
-                Give(s, ResourceType.Bread, 1000);
+                Harness.Give(s, (ResourceType.Bread, 1000));
                 s.Buildings.Add(BuildingType.Lumbermill1);
                 s.Operations.Add(new GameOperation { Type = "Collect", Resource = ResourceType.Wood, Duration = 20 });
                 s.Operations.Add(new GameOperation { Type = "Build", Building = BuildingType.WoodenHouse, Duration = 4 });
@@ -178,10 +171,10 @@ namespace CivilizationServer.Tests
             {
                 var s = nation.State;
                 s.EliteTroops = 5;
-                Give(s, ResourceType.Bread, 2);
+                Harness.Give(s, (ResourceType.Bread, 2));
                 h.RunClockTo(4);
                 Assert.Equal(new[] { 2, 97, 97, 0 }, new[] { s.EliteTroops, s.MilitaryMorale, s.Prestige, s.Resources[ResourceType.Bread] });
-                Give(s, ResourceType.Bread, 10);
+                Harness.Give(s, (ResourceType.Bread, 10));
                 h.RunClockTo(8);
                 Assert.Equal(8, s.Resources[ResourceType.Bread]);
             }

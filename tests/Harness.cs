@@ -92,6 +92,13 @@ namespace CivilizationServer.Tests
             Call("UpdateGameTime", new object[] { null });
         }
 
+        public static void Give(GameState state, params (ResourceType type, int amount)[] stock)
+        {
+            var res = state.Resources;
+            foreach (var s in stock) res[s.type] = s.amount;
+            state.Resources = res;
+        }
+
         public string Register(string nation)
         {
             return (string)Json(Http("POST", "register", "{\"nation\":\"" + nation + "\"}"))["playerId"];

@@ -196,7 +196,7 @@ namespace CivilizationServer.Tests
                 h.Nations["甲国"].Territory.AddRange(new[] { new Point(1, 2), new Point(3, 4) });
                 s.CoinCopperAmount = 12; s.EliteTroops = 3; s.HasCoinMold = true; s.CurrentSeason = Season.Winter;
                 s.Buildings.Add(BuildingType.Sawmill); s.Tools[ToolType.StoneAxe] = 2; s.BuildingShutdown[BuildingType.Sawmill] = true;
-                var res = s.Resources; res[ResourceType.Iron] = 7; s.Resources = res;
+                Harness.Give(s, (ResourceType.Iron, 7));
                 var mods = h.Get<List<ScheduledModification>>("scheduledModifications");
                 mods.Add(new ScheduledModification { NationName = "甲国", Description = "补给", TargetTimePoints = 50, ResourceChanges = new Dictionary<ResourceType, int> { { ResourceType.Wood, 5 }, { ResourceType.Iron, -2 } } });
                 mods.Add(new ScheduledModification { NationName = "乙国", Description = "赏钱", TargetTimePoints = 60, CoinSilverChange = 3 });
