@@ -177,6 +177,7 @@ namespace CivilizationServer.Tests
             using (var h = new Harness())
             {
                 h.Start("甲国");
+                h.StopClock();
                 string player = h.Register("甲国");
                 var state = h.Nations["甲国"].State;
                 Harness.Give(state, (ResourceType.Wood, 4));

@@ -14,7 +14,7 @@ namespace CivilizationServer.Tests
         {
             var h = new Harness();
             h.Start("甲国");
-            h.Get<System.Threading.Timer>("gameTimer").Dispose();
+            h.StopClock();
             nation = h.Nations["甲国"];
             lock (h.Get<object>("lockObj")) nation.State.CurrentTimePoints = 0;
             nation.State.LastEventDay = int.MaxValue;   // no random event

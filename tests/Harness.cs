@@ -85,10 +85,16 @@ namespace CivilizationServer.Tests
             Assert.True(Get<bool>("serverStarted"), string.Join(" ", refused));
         }
 
-        /// <summary>One tick of the game clock, as if the server had run until the given time point.</summary>
+        /// <summary>Stops the one-second game clock, so the time points stand still.</summary>
+        public void StopClock() => Get<System.Threading.Timer>("gameTimer").Dispose();
+
+        /// <summary>
+        /// One tick of the game clock, as if the server had run until a hundredth of a point past the
+        /// given time point: a tick already under way when the clock stopped moves the start by less.
+        /// </summary>
         public void RunClockTo(double points)
         {
-            Set("serverStartTime", DateTime.UtcNow - TimeSpan.FromTicks((long)Math.Ceiling(points / 32 * TimeSpan.TicksPerDay)));
+            Set("serverStartTime", DateTime.UtcNow - TimeSpan.FromTicks((long)Math.Ceiling((points + 0.01) / 32 * TimeSpan.TicksPerDay)));
             Call("UpdateGameTime", new object[] { null });
         }
 
