@@ -382,12 +382,35 @@ namespace CivilizationServer.Tests
                 using (var stream = Harness.OpenMapStream())
                 {
                     Assert.Equal(216, Harness.NextMap(stream).Width);
-                    var pushed = System.Threading.Tasks.Task.Run(() => Harness.NextMap(stream));
-                    using (var map = Harness.Map(true, 100)) map.Save("map.png", System.Drawing.Imaging.ImageFormat.Png);
-                    for (int i = 0; i < 200 && !pushed.IsCompleted; i++) { Application.DoEvents(); Thread.Sleep(50); }
-                    Assert.Equal(100, pushed.Result.Width);
+                    var pushed = new System.Collections.Concurrent.ConcurrentQueue<int>();
+                    System.Threading.Tasks.Task.Run(() => { while (true) using (var map = Harness.NextMap(stream)) pushed.Enqueue(map.Width); });
+                    // Maps written in a row, 0.3 s apart, each while the push of the one before may
+                    // still be encoding; the last one has borders.
+                    foreach (var width in new[] { 2000, 100, 2000, 100, 2000, 100 })
+                    {
+                        using (var map = Harness.Map(width == 100, width)) map.Save("map.png", System.Drawing.Imaging.ImageFormat.Png);
+                        for (int i = 0; i < 6; i++) { Application.DoEvents(); Thread.Sleep(50); }
+                    }
+                    // Waits until the pushes have stopped coming.
+                    for (int seen = -1, i = 0; i < 40 && seen != pushed.Count; i++)
+                    {
+                        seen = pushed.Count;
+                        for (int j = 0; j < 10; j++) { Application.DoEvents(); Thread.Sleep(50); }
+                    }
+                    Assert.Equal(100, pushed.Last());
                     Assert.Equal(100, h.Get<Bitmap>("originalMap").Width);
                     Assert.True(h.Get<bool>("hasClosedBoundaries"));
+                    Assert.Contains("甲国", Harness.Http("GET", "nations"));
+                    // A push encodes the map under mapLock, so it waits while a reload holds the lock.
+                    int count = pushed.Count;
+                    lock (h.Get<object>("mapLock"))
+                    {
+                        ThreadPool.QueueUserWorkItem(_ => h.Call("BroadcastMapToAll"));
+                        Thread.Sleep(500);
+                        Assert.Equal(count, pushed.Count);
+                    }
+                    for (int i = 0; i < 100 && pushed.Count == count; i++) Thread.Sleep(50);
+                    Assert.Equal(count + 1, pushed.Count);
                 }
             }
         }
