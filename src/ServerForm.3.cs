@@ -268,8 +268,7 @@ namespace CivilizationServer
                 {
                     // The PNG is encoded while holding mapLock, as in map-image, so a map change
                     // cannot dispose the map during the encoding; the write stays outside the lock.
-                    lock (mapLock)
-                        originalMap.Save(ms, ImageFormat.Png);
+                    lock (mapLock) { originalMap.Save(ms, ImageFormat.Png); }
                     byte[] imageBytes = ms.ToArray();
                     string base64 = Convert.ToBase64String(imageBytes);
                     // An SSE event is ended by a blank line, hence "\n\n". Base64 contains no
