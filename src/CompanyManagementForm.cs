@@ -153,8 +153,8 @@ namespace CivilizationServer
             // 总督拿走公司税
             nation.State.CoinCopperAmount += (int)corporateTax;
 
-            // 月利润转为未分配利润
-            c.UndistributedProfit += c.MonthlyProfit;
+            // 月利润转为未分配利润 (after the corporate tax)
+            c.UndistributedProfit += c.MonthlyProfit - corporateTax;
 
             // 分红给个人（90%）
             double dividend = c.UndistributedProfit * 0.9;

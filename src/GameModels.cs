@@ -218,6 +218,7 @@ namespace CivilizationServer
         public double LastDrillTime { get; set; }
         public double LastSupervisionTime { get; set; }
         public double WeakRulerStartTime { get; set; }
+        public int WeakRulerPeriodsCharged { get; set; }
 
         public List<ResourceEntry> ResourceList { get; set; } = new List<ResourceEntry>();
         public List<BuildingType> Buildings { get; set; } = new List<BuildingType>();

@@ -50,25 +50,25 @@ namespace CivilizationServer
             Label lblCoins = new Label { Text = "国家货币:", Location = new Point(10, y), Font = new Font(this.Font, FontStyle.Bold) };
             y += 20;
             Label lblCoinCopper = new Label { Text = "铜币:", Location = new Point(20, y), AutoSize = true };
-            nudCoinCopper = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = 0, Maximum = 1000000 };
+            nudCoinCopper = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = int.MinValue, Maximum = int.MaxValue };
             y += 30;
             Label lblCoinAluminum = new Label { Text = "铝币:", Location = new Point(20, y), AutoSize = true };
-            nudCoinAluminum = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = 0, Maximum = 1000000 };
+            nudCoinAluminum = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = int.MinValue, Maximum = int.MaxValue };
             y += 30;
             Label lblCoinSilver = new Label { Text = "银币:", Location = new Point(20, y), AutoSize = true };
-            nudCoinSilver = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = 0, Maximum = 1000000 };
+            nudCoinSilver = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = int.MinValue, Maximum = int.MaxValue };
             y += 40;
 
             Label lblCivil = new Label { Text = "民间货币:", Location = new Point(10, y), Font = new Font(this.Font, FontStyle.Bold) };
             y += 20;
             Label lblCivilCopper = new Label { Text = "铜币:", Location = new Point(20, y), AutoSize = true };
-            nudCivilCopper = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = 0, Maximum = 1000000 };
+            nudCivilCopper = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = int.MinValue, Maximum = int.MaxValue };
             y += 30;
             Label lblCivilAluminum = new Label { Text = "铝币:", Location = new Point(20, y), AutoSize = true };
-            nudCivilAluminum = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = 0, Maximum = 1000000 };
+            nudCivilAluminum = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = int.MinValue, Maximum = int.MaxValue };
             y += 30;
             Label lblCivilSilver = new Label { Text = "银币:", Location = new Point(20, y), AutoSize = true };
-            nudCivilSilver = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = 0, Maximum = 1000000 };
+            nudCivilSilver = new NumericUpDown { Location = new Point(80, y - 3), Width = 80, Minimum = int.MinValue, Maximum = int.MaxValue };
             y += 40;
 
             Label lblResources = new Label { Text = "资源:", Location = new Point(10, y), Font = new Font(this.Font, FontStyle.Bold) };
@@ -90,7 +90,7 @@ namespace CivilizationServer
 
         /// <summary>
         /// Each NumericUpDown throws ArgumentOutOfRangeException if a stored value is outside its
-        /// range: 0..100 for the four ratings, 0..1000000 for the currencies.
+        /// range: 0..100 for the four ratings; the currencies take any int.
         /// </summary>
         private void LoadData()
         {
@@ -124,8 +124,8 @@ namespace CivilizationServer
         /// </summary>
         private void BtnEditResources_Click(object sender, EventArgs e)
         {
-            ResourceEditForm form = new ResourceEditForm(nation);
-            if (form.ShowDialog() == DialogResult.OK) LoadData();
+            using (ResourceEditForm form = new ResourceEditForm(nation))
+                if (form.ShowDialog() == DialogResult.OK) LoadData();
         }
 
         /// <summary>

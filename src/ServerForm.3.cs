@@ -175,25 +175,29 @@ namespace CivilizationServer
                 {
                     if (File.Exists("map.png"))
                     {
-                        // The copy into a new Bitmap releases the file handle that Image.FromFile
-                        // holds, so map.png can be overwritten again.
-                        using (var temp = new Bitmap(Image.FromFile("map.png")))
+                        // The copy into a new Bitmap, and the disposal of the image that
+                        // Image.FromFile returns, release the file handle, so map.png can be
+                        // overwritten again.
+                        Bitmap newMap;
+                        using (var temp = Image.FromFile("map.png"))
                         {
-                            var newMap = new Bitmap(temp);
-                            if (originalMap != null) originalMap.Dispose();
-                            originalMap = newMap;
+                            newMap = new Bitmap(temp);
                         }
-                        // Watcher events arrive on a thread-pool thread. The region analysis and
-                        // the PictureBox update run on the UI thread because they touch controls
-                        // and the fields that the mouse handlers read.
+                        // Watcher events arrive on a thread-pool thread. The swap, the region
+                        // analysis and the PictureBox update run on the UI thread because they touch
+                        // controls and the fields that the mouse handlers read; the old map is
+                        // disposed only once the PictureBox no longer shows it.
                         this.Invoke(new Action(() =>
                         {
+                            var oldMap = originalMap;
+                            originalMap = newMap;
                             hasClosedBoundaries = DetectClosedBoundaries(originalMap);
                             if (hasClosedBoundaries)
                                 AnalyzeMapRegions(originalMap);
                             else
                                 AnalyzeMapForDrawing(originalMap);
                             UpdateMapDisplay();
+                            if (oldMap != null) oldMap.Dispose();
                         }));
                         // 异步推送给所有 SSE 客户端
                         ThreadPool.QueueUserWorkItem(_ => BroadcastMapToAll());
@@ -308,7 +312,7 @@ namespace CivilizationServer
             {
                 try
                 {
-                    originalMap = new Bitmap(Bitmap.FromFile(mapFile));
+                    using (var file = Bitmap.FromFile(mapFile)) originalMap = new Bitmap(file);
                     hasClosedBoundaries = DetectClosedBoundaries(originalMap);
                     if (hasClosedBoundaries)
                         AnalyzeMapRegions(originalMap);
@@ -594,9 +598,10 @@ namespace CivilizationServer
 
 			originalMap = bmp;
 			mapPictureBox.Image = bmp;
-			// The map is written to disk so the next start can load it. The constructor arms the
-			// watcher only after this, so the write does not reload the image.
-			bmp.Save("map.png", ImageFormat.Png);
+			// The map is written to disk so the next start can load it, unless a map.png that
+			// could not be loaded is there: that file is kept. The constructor arms the watcher
+			// only after this, so the write does not reload the image.
+			if (!File.Exists("map.png")) bmp.Save("map.png", ImageFormat.Png);
 			hasClosedBoundaries = false;
 			AnalyzeMapForDrawing(bmp);
 		}

@@ -39,7 +39,11 @@ namespace CivilizationServer
             {
                 g.DrawImage(drawOverlay, 0, 0);
             }
+            // The stroke picture shown before is disposed once replaced; the maps that other
+            // code still holds are not.
+            var shown = mapPictureBox.Image;
             mapPictureBox.Image = display;
+            if (shown != null && shown != originalMap && shown != displayMap) shown.Dispose();
         }
 
         /// <summary>

@@ -17,12 +17,13 @@ namespace CivilizationServer
             double totalSilver = state.CivilSilver;
 
             // Income is the growth in civil holdings since the last settlement, summed across all
-            // three metals. Spending can make it zero or negative. With a flat rate, a negative
-            // income then gives a negative tax.
+            // three metals. Spending can make it zero or negative; a month without growth is not
+            // taxed.
             double income = totalCopper - state.LastMonthCivilCopper;
             income += (totalAluminum - state.LastMonthCivilAluminum);
             double silverIncome = totalSilver - state.LastMonthCivilSilver;
             income += silverIncome;
+            if (income < 0) income = 0;
 
             double tax = 0;
             if (state.PersonalTaxSettings.TaxOnIncome)
@@ -112,9 +113,9 @@ namespace CivilizationServer
                     corpTax = company.MonthlyProfit * state.CorporateTaxSettings.LinearRate;
                 }
                 state.CoinCopperAmount += (int)corpTax;
-                // Profit is added to the retained pool before the dividend is taken from it, so
-                // this month's profit counts toward the payout.
-                company.UndistributedProfit += company.MonthlyProfit;
+                // Profit after the corporate tax is added to the retained pool before the dividend
+                // is taken from it, so this month's profit counts toward the payout.
+                company.UndistributedProfit += company.MonthlyProfit - corpTax;
 
                 // 90% of the retained pool is paid out each month and 10% stays. For example, a
                 // pool of 1000 pays 900 and keeps 100, which then joins next month's profit.
@@ -192,7 +193,7 @@ namespace CivilizationServer
                     {
                         if (!AutoProductionBuildings.List.Contains(b)) continue;
                         if (state.BuildingShutdown.ContainsKey(b) && state.BuildingShutdown[b]) continue;
-                        double operatingTimeSeconds = totalOperatingTime / totalSegments;
+                        double operatingTimeSeconds = (newTime - lastPayment) / totalSegments;
                         totalWage += salaryPerSegment * operatingTimeSeconds;
                     }
 
@@ -262,10 +263,11 @@ namespace CivilizationServer
                         PayAutoBuildingWages(st, oldTime, globalTimePoints);
 
                         double lastEliteBread = st.LastEliteBreadTime;
-                        // A zero stamp means the nation has never fed its elite troops, so
-                        // counting starts from this tick's oldTime instead of from time zero.
-                        // Otherwise the first tick would charge for every day since server start.
-                        if (lastEliteBread == 0) lastEliteBread = oldTime;
+                        // A zero stamp means the nation has never fed its elite troops, so the
+                        // stamp is set to this tick's oldTime and counting starts there instead of
+                        // from time zero. Otherwise the first tick would charge for every day since
+                        // server start.
+                        if (lastEliteBread == 0) lastEliteBread = st.LastEliteBreadTime = oldTime;
                         double elapsedSinceLast = globalTimePoints - lastEliteBread;
                         // Bread is charged once per whole 4-point day. Any leftover fraction
                         // carries forward because LastEliteBreadTime advances only by whole days.
@@ -282,7 +284,8 @@ namespace CivilizationServer
                             }
                             else
                             {
-                                int shortfall = st.EliteTroops - currentBread;
+                                // Troops that the bread cannot feed on every elapsed day.
+                                int shortfall = st.EliteTroops - currentBread / completedDays;
 
                                 if (currentBread > 0)
                                 {
@@ -797,10 +800,10 @@ namespace CivilizationServer
         // 检查弱势君主
         private void CheckWeakRuler(GameState state)
         {
-            // 365 game days at 6 points each is 2190 points. For the passive policy, the
+            // 365 game days at 4 points each is 1460 points. For the passive policy, the
             // weak-ruler state starts once total game time passes that point, whatever the
             // prestige.
-            double weakTimeLimit = 365 * 6; // 2190点
+            double weakTimeLimit = 365 * TimePointsPerGameDay; // 1460点
             bool conditionMet = false;
             if (state.Prestige < 50)
                 conditionMet = true;
@@ -815,19 +818,25 @@ namespace CivilizationServer
                 {
                     state.WeakRuler = true;
                     state.WeakRulerStartTime = (int)state.CurrentTimePoints;
+                    state.WeakRulerPeriodsCharged = 0;
                     state.Prestige = Math.Max(0, state.Prestige - 10);
                     state.MilitaryMorale = Math.Max(0, state.MilitaryMorale - 5);
                 }
                 else
                 {
-                    // While the ruler stays weak, each check charges a loss based on the full
-                    // 120-point periods since the start. For example, 300 points after the start
-                    // gives 2 periods, costing 4 prestige and 1 military morale on that tick.
+                    // While the ruler stays weak, the check that completes a 120-point period
+                    // charges a loss based on the full periods since the start. For example, 300
+                    // points after the start gives 2 periods, costing 4 prestige and 1 military
+                    // morale on that tick, and nothing more until the third period is complete.
                     int weakDays = (int)((state.CurrentTimePoints - state.WeakRulerStartTime) / 120.0);
-                    int prestigeLoss = weakDays * 2;
-                    int militaryMoraleLoss = weakDays / 2;
-                    state.Prestige = Math.Max(0, state.Prestige - prestigeLoss);
-                    state.MilitaryMorale = Math.Max(0, state.MilitaryMorale - militaryMoraleLoss);
+                    if (weakDays > state.WeakRulerPeriodsCharged)
+                    {
+                        state.WeakRulerPeriodsCharged = weakDays;
+                        int prestigeLoss = weakDays * 2;
+                        int militaryMoraleLoss = weakDays / 2;
+                        state.Prestige = Math.Max(0, state.Prestige - prestigeLoss);
+                        state.MilitaryMorale = Math.Max(0, state.MilitaryMorale - militaryMoraleLoss);
+                    }
                 }
             }
             else
@@ -863,10 +872,12 @@ namespace CivilizationServer
             if (day > state.LastEventDay)
             {
                 state.LastEventDay = day;
-                if (new Random().Next(100) < 5)
+                // One generator for both draws: two made at once would share a seed.
+                var random = new Random();
+                if (random.Next(100) < 5)
                 {
                     string[] events = { "丰收: 民心+5", "瘟疫: 人口-10, 民心-5", "野兽袭击: 军心-5", "发现矿脉: 获得10铁矿" };
-                    string ev = events[new Random().Next(events.Length)];
+                    string ev = events[random.Next(events.Length)];
                     if (ev.Contains("丰收")) state.Morale = Math.Min(100, state.Morale + 5);
                     else if (ev.Contains("瘟疫")) { state.Population = Math.Max(0, state.Population - 10); state.Morale = Math.Max(0, state.Morale - 5); }
                     else if (ev.Contains("野兽")) state.MilitaryMorale = Math.Max(0, state.MilitaryMorale - 5);

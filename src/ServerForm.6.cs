@@ -211,7 +211,7 @@ namespace CivilizationServer
                     // client has gone. The empty catch keeps that from escaping the request
                     // thread.
                     context.Response.StatusCode = 500;
-                    var errBuf = Encoding.UTF8.GetBytes("{\"error\":\"" + ex.Message + "\"}");
+                    var errBuf = Encoding.UTF8.GetBytes("{\"error\":" + serializer.Serialize(ex.Message) + "}");
                     context.Response.OutputStream.Write(errBuf, 0, errBuf.Length);
                     context.Response.OutputStream.Close();
                 }

@@ -15,10 +15,10 @@ namespace CivilizationServer
             string playerId = req["playerId"] as string;
             string actionType = req["actionType"] as string;
 
-            if (string.IsNullOrEmpty(playerId) || !playerToNation.ContainsKey(playerId))
+            string nationName = null;
+            lock (lockObj) { if (!string.IsNullOrEmpty(playerId)) playerToNation.TryGetValue(playerId, out nationName); }
+            if (nationName == null)
                 return "{\"error\":\"无效玩家\"}";
-            string nationName;
-            lock (lockObj) { nationName = playerToNation[playerId]; }
             Nation nation;
             lock (lockObj) { nation = nations[nationName]; }
 
@@ -767,7 +767,7 @@ namespace CivilizationServer
                 }
             }
             if (success) return "{\"success\":true}";
-            else { AppendLog(string.Format("操作失败: {0} - {1}", actionType, error)); return string.Format("{{\"success\":false,\"error\":\"{0}\"}}", error); }
+            else { AppendLog(string.Format("操作失败: {0} - {1}", actionType, error)); return string.Format("{{\"success\":false,\"error\":{0}}}", serializer.Serialize(error)); }
         }
 
     }

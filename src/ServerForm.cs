@@ -119,7 +119,7 @@ namespace CivilizationServer
             InitializeNations();
             // Autostart waits for Shown because the window handle must exist before the timer
             // callbacks can use this.Invoke. A failed start is only logged, and the precise
-            // countdown is still armed.
+            // countdown and the 60-second fallback are still armed.
             this.Shown += (s, e) => { 
                 try { 
                     AutoStartServer(); 
@@ -127,8 +127,8 @@ namespace CivilizationServer
                     AppendLog("自动启动失败: " + ex.Message); 
                 } 
                 StartPreciseAutoStartCheck(); 
+                _autoStartTimer = new System.Threading.Timer(CheckAutoStart, null, 0, 60000);
             };
-            _autoStartTimer = new System.Threading.Timer(CheckAutoStart, null, 0, 60000);
         }
 
         public Dictionary<string, string> GetPlayerNationMap()
@@ -199,9 +199,9 @@ namespace CivilizationServer
         private void StartSecondCheck()
         {
             if (serverStarted || _autoStartExecuted) return;
-            // This polls every second, starting immediately. At 23:59:59 it hands off to the
-            // millisecond loop. If a tick lands on 00:00:00 instead, it starts the server
-            // directly.
+            // This polls every second, starting immediately once the field holds the new timer.
+            // At 23:59:59 it hands off to the millisecond loop. If a tick lands on 00:00:00
+            // instead, it starts the server directly.
             _preciseAutoStartTimer = new System.Threading.Timer(_ => {
                 DateTime now = DateTime.UtcNow;
                 if (now.Hour == 23 && now.Minute == 59 && now.Second == 59)
@@ -221,7 +221,8 @@ namespace CivilizationServer
                         _preciseAutoStartTimer = null;
                     }
                 }
-            }, null, 0, 1000);
+            }, null, Timeout.Infinite, 1000);
+            _preciseAutoStartTimer.Change(0, 1000);
         }
 
         private void StartMillisecondCheck()
@@ -250,7 +251,7 @@ namespace CivilizationServer
         {
             if (serverStarted || _autoStartExecuted) return;
             DateTime now = DateTime.UtcNow;
-            // The timer ticks every 60 seconds from construction, so exactly one tick falls within
+            // The timer ticks every 60 seconds from Shown, so exactly one tick falls within
             // the 00:00 UTC minute. It acts as a coarse fallback to the precise countdown.
             if (now.Hour == 0 && now.Minute == 0)
             {

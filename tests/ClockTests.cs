@@ -75,6 +75,14 @@ namespace CivilizationServer.Tests
                 s.CivilCopper += 100;
                 h.Call("CollectPersonalTax", s);
                 Assert.Equal(new[] { 346, 54, 346 }, new[] { s.CivilCopper, s.CoinCopperAmount, s.LastMonthCivilCopper });
+
+                // A month whose holdings shrank pays no tax.
+                s.PersonalTaxSettings.TaxOnIncome = true;
+                s.PersonalTaxSettings.Progressive = false;
+                s.PersonalTaxSettings.LinearRate = 0.5;
+                s.CivilCopper -= 100;
+                h.Call("CollectPersonalTax", s);
+                Assert.Equal(new[] { 246, 164, 54, 36 }, new[] { s.CivilCopper, s.CivilAluminum, s.CoinCopperAmount, s.CoinAluminumAmount });
             }
         }
 
@@ -91,8 +99,9 @@ namespace CivilizationServer.Tests
                 Assert.Equal(50, s.LastMonthCivilCopper);
                 Assert.Equal(0, s.Companies[0].UndistributedProfit);
                 h.Call("CheckAutoTaxAndDividend", s, 1459.0, 1460.0); // 12-31 18:00 to 0002-01-01
-                Assert.Equal(new[] { 100, 950 }, new[] { s.CoinCopperAmount, s.CivilCopper });
-                Assert.Equal(100, s.Companies[0].UndistributedProfit, 6);
+                // The dividend comes from the profit after the 100 of corporate tax: 900, 90% paid.
+                Assert.Equal(new[] { 100, 860 }, new[] { s.CoinCopperAmount, s.CivilCopper });
+                Assert.Equal(90, s.Companies[0].UndistributedProfit, 6);
             }
         }
 
@@ -110,10 +119,16 @@ namespace CivilizationServer.Tests
                 h.Call("PayAutoBuildingWages", s, 180.0, 181.0);      // later the same day: nothing more
                 Assert.Equal(67, s.CoinCopperAmount);
 
+                // Each running building is paid for its own time: two of them, twice the wage.
+                s.Buildings.Add(BuildingType.Lumbermill1);
+                s.LastAutoWagePaymentTime = 60;
+                h.Call("PayAutoBuildingWages", s, 179.0, 180.0);
+                Assert.Equal(2, s.CoinCopperAmount);
+
                 s.CoinCopperAmount = 10;
                 s.LastAutoWagePaymentTime = 180 - 120;
                 h.Call("PayAutoBuildingWages", s, 179.0, 180.0);
-                Assert.Equal(new[] { 0, 41, 50 }, new[] { s.CoinCopperAmount, s.Morale, s.Prestige });
+                Assert.Equal(new[] { 0, 42, 50 }, new[] { s.CoinCopperAmount, s.Morale, s.Prestige });
             }
         }
 
@@ -177,6 +192,14 @@ namespace CivilizationServer.Tests
                 Harness.Give(s, (ResourceType.Bread, 10));
                 h.RunClockTo(8);
                 Assert.Equal(8, s.Resources[ResourceType.Bread]);
+
+                // Troops first counted at point 100 eat from then on, a day at a time.
+                s.LastEliteBreadTime = 0;
+                s.CurrentTimePoints = 100;
+                h.RunClockTo(101);
+                h.RunClockTo(104);
+                h.RunClockTo(105);
+                Assert.Equal(new[] { 2, 6 }, new[] { s.EliteTroops, s.Resources[ResourceType.Bread] });
             }
         }
 
@@ -230,6 +253,9 @@ namespace CivilizationServer.Tests
                 Assert.True(s.WeakRuler);
                 Assert.Equal(new[] { 30, 95 }, new[] { s.Prestige, s.MilitaryMorale });
                 s.CurrentTimePoints = 310;   // two 120-point periods
+                h.Call("CheckWeakRuler", s);
+                Assert.Equal(new[] { 26, 94 }, new[] { s.Prestige, s.MilitaryMorale });
+                s.CurrentTimePoints = 320;   // the same period: nothing more
                 h.Call("CheckWeakRuler", s);
                 Assert.Equal(new[] { 26, 94 }, new[] { s.Prestige, s.MilitaryMorale });
                 s.Prestige = 50;

@@ -42,6 +42,12 @@ namespace CivilizationServer.Tests
             {
                 Assert.Equal(216, h.Get<Bitmap>("originalMap").Width);
                 Assert.False(h.Get<bool>("hasClosedBoundaries"));
+
+                // A map.png that cannot be read is kept; the generated map stays in memory.
+                File.WriteAllText("map.png", "not a png");
+                h.Call("LoadMapAndNations");
+                Assert.Equal(2699, h.Get<Bitmap>("originalMap").Width);
+                Assert.Equal("not a png", File.ReadAllText("map.png"));
             }
         }
 
@@ -99,9 +105,13 @@ namespace CivilizationServer.Tests
             {
                 var nation = h.NewNation("甲国");
                 var path = new[] { Mouse(20, 20), Mouse(60, 20), Mouse(60, 60), Mouse(20, 60) };
+                var box = h.Get<PictureBox>("mapPictureBox");
+                var strokes = new List<Image>();
                 h.Call("MapPictureBox_MouseDown", null, path[0]);
-                foreach (var p in path.Skip(1)) h.Call("MapPictureBox_MouseMove", null, p);
+                foreach (var p in path.Skip(1)) { h.Call("MapPictureBox_MouseMove", null, p); strokes.Add(box.Image); }
                 h.Call("MapPictureBox_MouseUp", null, path[3]);
+                // Each stroke picture is released once the next one replaces it.
+                Assert.Throws<ArgumentException>(() => strokes[0].Width);
                 Assert.Contains(new Point(40, 50), nation.Territory);
                 Assert.DoesNotContain(new Point(70, 50), nation.Territory);
                 Assert.DoesNotContain(nation.Territory, p => p.Y < 40);
@@ -149,14 +159,7 @@ namespace CivilizationServer.Tests
         public void Job07_ServerStartsByItselfAtMidnight()
         {
             // The program itself, on a clock that reaches 00:00 UTC thirty seconds in, driven as a game master would.
-            string dir = Path.Combine(Path.GetTempPath(), "civ-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            using (var map = Harness.Map(false)) map.Save(Path.Combine(dir, "map.png"));
-            var start = new ProcessStartInfo("faketime", $"-f \"@{DateTime.UtcNow:yyyy-MM-dd} 23:59:30\" mono \"{typeof(ServerForm).Assembly.Location}\"")
-            { WorkingDirectory = dir, UseShellExecute = false };
-            start.EnvironmentVariables["TZ"] = "UTC";
-            start.EnvironmentVariables["FAKETIME_DONT_FAKE_MONOTONIC"] = "1";
-            using (var program = Process.Start(start))
+            using (var program = Launch("23:59:30"))
             {
                 try
                 {
@@ -177,12 +180,45 @@ namespace CivilizationServer.Tests
                     }
                     Assert.Contains("\"name\":\"国家1\"", nations);
                 }
-                finally
-                {
-                    program.Kill();   // faketime itself; the program runs in a child of it
-                    Process.Start("pkill", $"-f \"{typeof(ServerForm).Assembly.Location}\"").WaitForExit();
-                }
+                finally { Stop(program); }
             }
+        }
+
+        [Fact]
+        public void Job07_StartedInTheMidnightMinuteKeepsRunning()
+        {
+            // The 60-second check's first tick falls in 00:00 and must wait for the window.
+            using (var program = Launch("00:00:05"))
+            {
+                try
+                {
+                    string window = null;
+                    for (int i = 0; i < 60 && window == null && !program.HasExited; i++) { Thread.Sleep(500); window = Window("国家争霸赛 服务器端"); }
+                    Thread.Sleep(3000);
+                    Assert.NotNull(window);
+                    Assert.False(program.HasExited);
+                }
+                finally { Stop(program); }
+            }
+        }
+
+        /// <summary>Starts the program in a folder with a map, on a clock that begins today at the given UTC time.</summary>
+        static Process Launch(string time)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "civ-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            using (var map = Harness.Map(false)) map.Save(Path.Combine(dir, "map.png"));
+            var start = new ProcessStartInfo("faketime", $"-f \"@{DateTime.UtcNow:yyyy-MM-dd} {time}\" mono \"{typeof(ServerForm).Assembly.Location}\"")
+            { WorkingDirectory = dir, UseShellExecute = false };
+            start.EnvironmentVariables["TZ"] = "UTC";
+            start.EnvironmentVariables["FAKETIME_DONT_FAKE_MONOTONIC"] = "1";
+            return Process.Start(start);
+        }
+
+        static void Stop(Process program)
+        {
+            if (!program.HasExited) program.Kill();   // faketime itself; the program runs in a child of it
+            Process.Start("pkill", $"-f \"{typeof(ServerForm).Assembly.Location}\"").WaitForExit();
         }
 
         [Fact]
@@ -231,6 +267,8 @@ namespace CivilizationServer.Tests
             {
                 h.Start("甲国");
                 var state = h.Nations["甲国"].State;
+                state.CoinCopperAmount = 2000000;   // past a million after dividends
+                state.CivilCopper = -5;             // below zero after a loss-making dividend
                 Form editor = null;
                 h.Get<ListBox>("lbNations").SelectedIndex = 0;
                 Dialogs.Run(() => h.Click("LbNations_DoubleClick"),
@@ -247,6 +285,7 @@ namespace CivilizationServer.Tests
                         Dialogs.Later(f, Dialogs.Button(f, "保存").PerformClick);
                     });
                 Assert.Equal(new object[] { 55, 9, 7 }, new object[] { state.Morale, state.CoinSilverAmount, state.Resources[ResourceType.Iron] });
+                Assert.Equal(new[] { 2000000, -5 }, new[] { state.CoinCopperAmount, state.CivilCopper });
                 Assert.Equal(new[] { "铁: 7" }, Harness.Get<ListBox>(editor, "lbResources").Items.Cast<string>());
                 Assert.Contains("银9", h.NationList[0]);
 
@@ -289,11 +328,12 @@ namespace CivilizationServer.Tests
                         f.Close();
                     }),
                     Dialogs.Press("OK"));
-                Assert.Equal("分红完成\n公司税: 100.00\n个人税: 180.00\n民间获得: 720.00", shown[1]);
+                // The dividend is 90% of the profit after the corporate tax: 810.
+                Assert.Equal("分红完成\n公司税: 100.00\n个人税: 162.00\n民间获得: 648.00", shown[1]);
                 var company = state.Companies.Single();
-                Assert.Equal(new object[] { "钢铁公司", 1000.0, 100.0, "甲国" }, new object[] { company.Name, company.MonthlyProfit, company.UndistributedProfit, company.OwnerNation });
-                Assert.Equal(280, state.CoinCopperAmount);
-                Assert.Equal(720, state.CivilCopper);
+                Assert.Equal(new object[] { "钢铁公司", 1000.0, 90.0, "甲国" }, new object[] { company.Name, company.MonthlyProfit, company.UndistributedProfit, company.OwnerNation });
+                Assert.Equal(262, state.CoinCopperAmount);
+                Assert.Equal(648, state.CivilCopper);
             }
         }
 
@@ -379,6 +419,13 @@ namespace CivilizationServer.Tests
             {
                 h.Start("甲国");
                 var handle = h.Form.Handle;
+                // The map that the window shows stays whole until the window itself has swapped it.
+                var shown = h.Get<PictureBox>("mapPictureBox").Image;
+                using (var map = Harness.Map(true)) map.Save("map.png", System.Drawing.Imaging.ImageFormat.Png);
+                Thread.Sleep(1000);
+                Assert.Equal(216, shown.Width);
+                for (int i = 0; i < 30; i++) { Application.DoEvents(); Thread.Sleep(50); }
+                Assert.True(h.Get<bool>("hasClosedBoundaries"));
                 using (var stream = Harness.OpenMapStream())
                 {
                     Assert.Equal(216, Harness.NextMap(stream).Width);
@@ -392,7 +439,7 @@ namespace CivilizationServer.Tests
                         for (int i = 0; i < 6; i++) { Application.DoEvents(); Thread.Sleep(50); }
                     }
                     // Waits until the pushes have stopped coming.
-                    for (int seen = -1, i = 0; i < 40 && seen != pushed.Count; i++)
+                    for (int seen = -1, i = 0; i < 40 && (seen != pushed.Count || seen == 0); i++)
                     {
                         seen = pushed.Count;
                         for (int j = 0; j < 10; j++) { Application.DoEvents(); Thread.Sleep(50); }
